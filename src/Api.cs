@@ -225,10 +225,10 @@ public sealed class Api : IDisposable
                 // A non-success status consumes a try without touching the destination file or the
                 // progress count.
                 if (!response.IsSuccessStatusCode) { error = $"{(int)response.StatusCode} {response.ReasonPhrase}"; continue; }
-                await using var source = await response.Content.ReadAsStreamAsync();
+                using var source = await response.Content.ReadAsStreamAsync();
                 // File.Create truncates, so a retry starts the file over instead of appending to
                 // what a dropped try left behind.
-                await using var target = File.Create(destination);
+                using var target = File.Create(destination);
                 var buffer = new byte[81920];
                 int read;
                 while ((read = await source.ReadAsync(buffer)) > 0)

@@ -140,7 +140,7 @@ public static class Chunking
             packed[0] = 1;
             // Trims the worst-case allocation down to the marker byte plus the bytes actually
             // written.
-            return packed[..(1 + written)];
+            return packed.AsSpan(0, 1 + written).ToArray();
         }
         var raw = new byte[1 + data.Length];
         data.CopyTo(raw.AsSpan(1));

@@ -4,7 +4,7 @@ public sealed record AuthResponse(
     string? Token,
     string? Username,
     string? Error,
-    int ProtocolVersion);
+    int ProtocolVersion = 0);
 
 public sealed record InviteInfo(
     string Code,

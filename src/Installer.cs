@@ -165,8 +165,8 @@ public static class Installer
     /// WScript.Shell COM object, which is available on every Windows install.</summary>
     static void CreateShortcut(string path, string target)
     {
-        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")
-            ?? throw new InvalidOperationException("Cannot create shortcuts"))!;
+        dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell")
+            ?? throw new InvalidOperationException("Cannot create shortcuts");
         dynamic link = shell.CreateShortcut(path);
         link.TargetPath = target;
         link.WorkingDirectory = Path.GetDirectoryName(target);

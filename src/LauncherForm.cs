@@ -77,7 +77,7 @@ public sealed class LauncherForm : Form, IMessageFilter
         BackColor = Theme.Soot;
         ForeColor = Theme.Parchment;
 
-        float dpi = DeviceDpi / 96f;
+        float dpi = CreateGraphics().DpiX / 96f;
 
         // The art scale is clamped to 3..6. At 120 dpi, 3 × 1.25 = 3.75 rounds to 4. _ui follows
         // it: _art 3 gives _ui 2, _art 4 gives 3 (2.67 rounded), and _art 6 gives 4.
@@ -217,7 +217,7 @@ public sealed class LauncherForm : Form, IMessageFilter
             {
                 Form form = preview.Dialog == "forgot"
                     ? new ForgotForm(null, _ui, _body, _bold)
-                    : new EmailForm(null, "", confirmOnly: true, _ui, _body, _bold);
+                    : new EmailForm(null, "", prompted: true, _ui, _body, _bold);
                 form.StartPosition = FormStartPosition.Manual;
                 // Centres the dialog on the launcher by hand, because Manual start position
                 // ignores the owner.
@@ -999,7 +999,7 @@ public sealed class LauncherForm : Form, IMessageFilter
         }
         if (state.Ask || (registered && state.Email == null))
         {
-            new EmailForm(_api, session.Token, confirmOnly: true, _ui, _body, _bold).ShowDialog(this);
+            new EmailForm(_api, session.Token, prompted: true, _ui, _body, _bold).ShowDialog(this);
             // If the refresh fails, the earlier state is kept rather than dropping the update.
             state = await _api.EmailStateAsync(session.Token) ?? state;
         }

@@ -5,9 +5,6 @@ namespace SpaceMMO.Launcher;
 /// </summary>
 public sealed class FileMismatchException(string message) : InvalidOperationException(message);
 
-// The server refused a manifest.
-public sealed class ManifestRefusedException(string message) : Exception(message);
-
 // Models the manifest JSON.
 public sealed class Manifest
 {

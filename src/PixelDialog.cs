@@ -70,7 +70,7 @@ public abstract class PixelDialog : Form
         button.Font = _bold;
     }
 
-    protected PixelButton AddButton(string text, int x, int y, int width, bool primary)
+    protected PixelButton AddButton(string text, int x, int y, int width, bool primary = false)
     {
         var button = new PixelButton();
         Button(button, text, primary);

@@ -54,9 +54,9 @@ static class Program
             var shot = Array.IndexOf(args, "--shot");
             Application.Run(new LauncherForm(new LauncherForm.PreviewOptions(
                 Install: args.Contains("install"),
-                Shot: shot >= 0 && shot + 1 < args.Length ? args[shot + 1] : null,
-                Sign: args.Contains("login"),
-                Open: args.Contains("email") ? "email" : args.Contains("forgot") ? "forgot" : args.Contains("register") ? "register" : null)));
+                ShotPath: shot >= 0 && shot + 1 < args.Length ? args[shot + 1] : null,
+                LoggedOut: args.Contains("login"),
+                Dialog: args.Contains("email") ? "email" : args.Contains("forgot") ? "forgot" : args.Contains("register") ? "register" : null)));
             return;
         }
         var testAt = Array.IndexOf(args, "--update-test");

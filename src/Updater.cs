@@ -447,5 +447,3 @@ public sealed class Updater(Api api)
         return Process.Start(psi);
     }
 }
-
-internal sealed class FileMismatchException(string message) : Exception(message);

@@ -1,0 +1,96 @@
+// Stand-in for .NET 8 members that net48 and Mono lack and Meziantou.Polyfill does not generate:
+// Environment.ProcessPath, HttpStatusCode.TooManyRequests, nint.Zero, File.OpenHandle with
+// RandomAccess.SetLength/Write, and Parallel.ForEachAsync. Only the members the launcher calls.
+using System.Diagnostics;
+using System.Net;
+using System.Runtime.CompilerServices;
+using Microsoft.Win32.SafeHandles;
+
+namespace SpaceMMO.Launcher;
+
+static class RuntimeStandIns
+{
+    // The stream behind each handle that File.OpenHandle gave out, so RandomAccess can write to it.
+    internal static readonly ConditionalWeakTable<SafeFileHandle, FileStream> Streams = new();
+
+    extension(Environment)
+    {
+        /// <summary>The running exe; under Mono the entry assembly, not the mono binary.</summary>
+        public static string? ProcessPath =>
+            System.Reflection.Assembly.GetEntryAssembly()?.Location ?? Process.GetCurrentProcess().MainModule?.FileName;
+    }
+
+    extension(HttpStatusCode)
+    {
+        public static HttpStatusCode TooManyRequests => (HttpStatusCode)429;
+    }
+
+    extension(nint)
+    {
+        public static nint Zero => IntPtr.Zero;
+    }
+
+    extension(File)
+    {
+        public static SafeFileHandle OpenHandle(string path, FileMode mode, FileAccess access, FileShare share,
+            FileOptions options, long preallocationSize)
+        {
+            var stream = new FileStream(path, mode, access, share, 1, options);
+            // The handle's owner closes it; the stream must not close it a second time when collected.
+            GC.SuppressFinalize(stream);
+            Streams.Add(stream.SafeFileHandle, stream);
+            return stream.SafeFileHandle;
+        }
+    }
+
+    extension(Parallel)
+    {
+        /// <summary>Runs body for every item, at most MaxDegreeOfParallelism at once; the first failure
+        /// stops the rest from starting and is thrown.</summary>
+        public static async Task ForEachAsync<T>(IEnumerable<T> source, ParallelOptions options,
+            Func<T, CancellationToken, ValueTask> body)
+        {
+            using var stop = new CancellationTokenSource();
+            using var items = source.GetEnumerator();
+            async Task Worker()
+            {
+                while (true)
+                {
+                    T item;
+                    lock (items)
+                    {
+                        if (stop.IsCancellationRequested || !items.MoveNext()) return;
+                        item = items.Current;
+                    }
+                    try { await body(item, stop.Token); }
+                    catch { stop.Cancel(); throw; }
+                }
+            }
+            var workers = Enumerable.Range(0, Math.Max(1, options.MaxDegreeOfParallelism)).Select(_ => Task.Run(Worker)).ToArray();
+            await Task.WhenAll(workers);
+        }
+    }
+}
+
+/// <summary>Writes at an offset through the handle File.OpenHandle gave out; each write holds the
+/// stream alone, so parallel writes to one file do not mix their positions.</summary>
+static class RandomAccess
+{
+    public static void SetLength(SafeFileHandle handle, long length)
+    {
+        var stream = RuntimeStandIns.Streams.GetValue(handle, _ => throw new ArgumentException("Not an open handle"));
+        lock (stream) stream.SetLength(length);
+    }
+
+    public static void Write(SafeFileHandle handle, ReadOnlySpan<byte> buffer, long fileOffset)
+    {
+        var stream = RuntimeStandIns.Streams.GetValue(handle, _ => throw new ArgumentException("Not an open handle"));
+        var bytes = buffer.ToArray();
+        lock (stream)
+        {
+            stream.Position = fileOffset;
+            stream.Write(bytes, 0, bytes.Length);
+            stream.Flush();
+        }
+    }
+}
