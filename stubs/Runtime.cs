@@ -1,7 +1,6 @@
 // Stand-in for .NET 8 members that net48 and Mono lack and Meziantou.Polyfill does not generate:
 // Environment.ProcessPath, HttpStatusCode.TooManyRequests, nint.Zero, File.OpenHandle with
 // RandomAccess.SetLength/Write, and Parallel.ForEachAsync. Only the members the launcher calls.
-using System.Diagnostics;
 using System.Net;
 using System.Runtime.CompilerServices;
 using Microsoft.Win32.SafeHandles;
@@ -15,9 +14,10 @@ static class RuntimeStandIns
 
     extension(Environment)
     {
-        /// <summary>The running exe; under Mono the entry assembly, not the mono binary.</summary>
+        /// <summary>The running exe; under Mono the entry assembly, not the mono binary, and the
+        /// launcher's own assembly where there is no entry assembly (a test's AppDomain).</summary>
         public static string? ProcessPath =>
-            System.Reflection.Assembly.GetEntryAssembly()?.Location ?? Process.GetCurrentProcess().MainModule?.FileName;
+            (System.Reflection.Assembly.GetEntryAssembly() ?? typeof(RuntimeStandIns).Assembly).Location;
     }
 
     extension(HttpStatusCode)
@@ -36,10 +36,12 @@ static class RuntimeStandIns
             FileOptions options, long preallocationSize)
         {
             var stream = new FileStream(path, mode, access, share, 1, options);
-            // The handle's owner closes it; the stream must not close it a second time when collected.
+            // Mono's stream hands out a handle that does not own the file; this one does, so its
+            // owner closes the file, and the stream must not close it a second time when collected.
             GC.SuppressFinalize(stream);
-            Streams.Add(stream.SafeFileHandle, stream);
-            return stream.SafeFileHandle;
+            var handle = new SafeFileHandle(stream.SafeFileHandle.DangerousGetHandle(), ownsHandle: true);
+            Streams.Add(handle, stream);
+            return handle;
         }
     }
 
