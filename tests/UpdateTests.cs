@@ -159,7 +159,7 @@ public class UpdateTests : IDisposable
     {
         await PublishAsync();
         var folder = Support.Scratch("update-test");
-        Assert.Equal(1, Support.Run("mono", $"\"{AppContext.BaseDirectory}MercysWake.exe\" --update-test \"{folder}\""));
+        Assert.Equal(1, Support.Run("mono", $"\"{Path.Combine(AppContext.BaseDirectory, "MercysWake.exe")}\" --update-test \"{folder}\""));
         Assert.Contains("is not signed, so nothing was downloaded", File.ReadAllText(folder + ".log"));
     }
 }
