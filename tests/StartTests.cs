@@ -8,4 +8,16 @@ public class StartTests
         using var image = Image.FromFile(shot);
         Assert.Equal(new Size(960, 540), image.Size);
     }
+
+    [Fact]
+    public void PixelFontIsSilkscreenInBothWeights()
+    {
+        using var regular = Pixel.Font(16);
+        using var bold = Pixel.Font(16, bold: true);
+        Assert.Equal("Silkscreen", regular.FontFamily.Name);
+        Assert.False(regular.Bold);
+        Assert.Equal("Silkscreen", bold.FontFamily.Name);
+        Assert.True(bold.Bold);
+        Assert.True(regular.Height > 0);
+    }
 }
