@@ -26,6 +26,8 @@ install_dir="${XDG_DATA_HOME:-$HOME/.local/share}/Programs/MercysWake"
 mkdir -p "$install_dir"
 for dir in "$BIN" "$install_dir"; do echo "{\"server\": \"http://127.0.0.1:$PORT\"}" > "$dir/launcher.json"; done
 sleep 1
+# The start menu shortcut lands in the current folder (Mono has no Programs folder).
+cd "$DATA"
 mono "$BIN/MercysWake.exe" "$@"
 # A hand-over or an install leaves another copy running: keep the server (and Xvfb) for it.
 while pgrep -f 'MercysWake.exe|SpaceMMO.exe' >/dev/null; do sleep 1; done
