@@ -70,7 +70,7 @@ public class AccountTests(OpenServer fixture) : IClassFixture<OpenServer>
     public async Task SetThenVerifyAnAddressAndTurnNewsOn()
     {
         var (api, token, _) = await ConfirmedAsync("wren");
-        Assert.False((await api.SetNewsAsync(token, true)).Ok == false);
+        Assert.True((await api.SetNewsAsync(token, true)).Ok);
         Assert.True((await api.SetEmailAsync(token, "wren2@example.com")).Ok);
         Assert.False((await api.VerifyEmailAsync(token, "000000x")).Ok);
         Assert.True((await api.VerifyEmailAsync(token, _server.CodeFor("wren2@example.com"))).Ok);

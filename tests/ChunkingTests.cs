@@ -18,7 +18,7 @@ public class ChunkingTests
         Assert.Equal(1, packed[0]);
         Assert.True(packed.Length < plain.Length);
         Assert.Equal(0, raw[0]);
-        Assert.Equal(plain, Chunking.Unpack(packed, plain.Length, Chunking.Hex(System.Security.Cryptography.SHA256.Create().ComputeHash(plain))));
+        Assert.Equal(plain, Chunking.Unpack(packed, plain.Length, Signing.HashOf(plain)));
         Assert.Equal(noise, Chunking.Unpack(raw, noise.Length, Signing.HashOf(noise)));
     }
 

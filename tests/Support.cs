@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -10,15 +9,15 @@ using System.Runtime.CompilerServices;
 static class Support
 {
     public static readonly string Repo = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
-    public static readonly string Home = Path.Combine(Path.GetTempPath(), "mercyswake-tests-" + Guid.NewGuid().ToString("N"));
+    /// <summary>The scratch home that test.runsettings gives the test host.</summary>
+    public static readonly string Home = Environment.GetEnvironmentVariable("HOME") ?? "";
 
-    [ModuleInitializer]
-    internal static void ScratchHome()
+    static Support()
     {
-        Directory.CreateDirectory(Home);
-        foreach (var (name, value) in new[] { ("HOME", Home), ("XDG_DATA_HOME", Home + "/data"), ("XDG_CONFIG_HOME", Home + "/config") })
-            Environment.SetEnvironmentVariable(name, value);
+        if (!Home.StartsWith("/tmp/mercyswake-tests") || !Paths.Data.StartsWith(Home))
+            throw new InvalidOperationException("The tests run only with tests/test.runsettings (a scratch home)");
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        Directory.CreateDirectory(Home);
         Environment.CurrentDirectory = Home;
     }
 
