@@ -55,4 +55,17 @@ public class InstallerTests
         for (var i = 0; i < 100 && Directory.Exists(dir); i++) Thread.Sleep(100);
         Assert.False(Directory.Exists(dir));
     }
+
+    [Fact]
+    public void ACopyOutsideTheInstallStartsTheInstalledOneAndCloses()
+    {
+        var dir = Support.Scratch("installed");
+        var started = Path.Combine(dir, "started.txt");
+        File.WriteAllText(Path.Combine(dir, Installer.ExeName), $"#!/bin/sh\necho started > \"{started}\"\n");
+        Support.Run("chmod", $"+x \"{Path.Combine(dir, Installer.ExeName)}\"");
+        new Settings { InstallDir = dir }.Save();
+        Assert.Equal(0, Support.Run("mono", $"\"{Path.Combine(AppContext.BaseDirectory, "MercysWake.exe")}\""));
+        for (var i = 0; i < 50 && !File.Exists(started); i++) Thread.Sleep(100);
+        Assert.Equal("started", File.ReadAllText(started).Trim());
+    }
 }
