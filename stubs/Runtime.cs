@@ -78,15 +78,18 @@ static class RuntimeStandIns
 /// stream alone, so parallel writes to one file do not mix their positions.</summary>
 static class RandomAccess
 {
+    static FileStream StreamOf(SafeFileHandle handle) =>
+        RuntimeStandIns.Streams.GetValue(handle, _ => throw new ArgumentException("Not an open handle"));
+
     public static void SetLength(SafeFileHandle handle, long length)
     {
-        var stream = RuntimeStandIns.Streams.GetValue(handle, _ => throw new ArgumentException("Not an open handle"));
+        var stream = StreamOf(handle);
         lock (stream) stream.SetLength(length);
     }
 
     public static void Write(SafeFileHandle handle, ReadOnlySpan<byte> buffer, long fileOffset)
     {
-        var stream = RuntimeStandIns.Streams.GetValue(handle, _ => throw new ArgumentException("Not an open handle"));
+        var stream = StreamOf(handle);
         var bytes = buffer.ToArray();
         lock (stream)
         {

@@ -61,8 +61,7 @@ public class InstallerTests
     {
         var dir = Support.Scratch("installed");
         var started = Path.Combine(dir, "started.txt");
-        File.WriteAllText(Path.Combine(dir, Installer.ExeName), $"#!/bin/sh\necho started > \"{started}\"\n");
-        Support.Run("chmod", $"+x \"{Path.Combine(dir, Installer.ExeName)}\"");
+        Support.Script(Path.Combine(dir, Installer.ExeName), $"echo started > \"{started}\"\n");
         new Settings { InstallDir = dir }.Save();
         Assert.Equal(0, Support.Run("mono", $"\"{Path.Combine(AppContext.BaseDirectory, "MercysWake.exe")}\""));
         for (var i = 0; i < 50 && !File.Exists(started); i++) Thread.Sleep(100);

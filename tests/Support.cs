@@ -42,6 +42,13 @@ static class Support
         return port;
     }
 
+    /// <summary>Writes a shell script that Mono's Process.Start runs, under an exe's name.</summary>
+    public static void Script(string path, string body)
+    {
+        File.WriteAllText(path, "#!/bin/sh\n" + body);
+        Run("chmod", $"+x \"{path}\"");
+    }
+
     /// <summary>Runs a program to its end and gives its exit code.</summary>
     public static int Run(string file, string arguments, int timeoutMs = 60000)
     {

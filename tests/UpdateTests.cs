@@ -145,8 +145,7 @@ public class UpdateTests : IDisposable
     {
         Directory.CreateDirectory(_game);
         var seen = Path.Combine(_game, "seen.txt");
-        File.WriteAllText(Paths.GameExe, $"#!/bin/sh\necho \"$SPACEMMO_SERVER $SPACEMMO_TOKEN $SPACEMMO_VERSION\" > \"{seen}\"\nexit 10\n");
-        Support.Run("chmod", $"+x \"{Paths.GameExe}\"");
+        Support.Script(Paths.GameExe, $"echo \"$SPACEMMO_SERVER $SPACEMMO_TOKEN $SPACEMMO_VERSION\" > \"{seen}\"\nexit 10\n");
         Support.UseServer("http://127.0.0.1:5080");
         using var game = Updater.StartGame("token-1", "2.0")!;
         game.WaitForExit();
