@@ -30,4 +30,5 @@ sleep 1
 cd "$DATA"
 mono "$BIN/MercysWake.exe" "$@"
 # A hand-over or an install leaves another copy running: keep the server (and Xvfb) for it.
-while pgrep -f 'MercysWake.exe|SpaceMMO.exe' >/dev/null; do sleep 1; done
+# Only Mono's processes count (the server has the launcher's path on its own command line).
+while pgrep -f '^([^ ]*/)?mono(-sgen)? .*(MercysWake|SpaceMMO)\.exe' >/dev/null; do sleep 1; done
