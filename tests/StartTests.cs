@@ -10,6 +10,18 @@ public class StartTests
     }
 
     [Fact]
+    public void TheStartCommandEndsWithTheLauncherAndStopsItsServer()
+    {
+        var data = Support.Scratch("start");
+        var shot = Path.Combine(data, "preview.png");
+        var port = Support.FreePort();
+        Assert.Equal(0, Support.Run("bash", $"-c \"PORT={port} DATA='{data}' bash '{Support.Repo}/stubs/start.sh' --preview login --shot '{shot}'\"", 180000));
+        Assert.True(File.Exists(shot));
+        for (var i = 0; i < 50 && Support.Run("pgrep", $"-f \"Server.dll --port {port} \"") == 0; i++) Thread.Sleep(100);
+        Assert.Equal(1, Support.Run("pgrep", $"-f \"Server.dll --port {port} \""));
+    }
+
+    [Fact]
     public void PixelFontIsSilkscreenInBothWeights()
     {
         using var regular = Pixel.Font(16);
