@@ -17,8 +17,9 @@ public class StartTests
         var port = Support.FreePort();
         Assert.Equal(0, Support.Run("bash", $"-c \"PORT={port} DATA='{data}' bash '{Support.Repo}/stubs/start.sh' --preview login --shot '{shot}'\"", 180000));
         Assert.True(File.Exists(shot));
-        for (var i = 0; i < 50 && Support.Run("pgrep", $"-f \"Server.dll --port {port} \"") == 0; i++) Thread.Sleep(100);
-        Assert.Equal(1, Support.Run("pgrep", $"-f \"Server.dll --port {port} \""));
+        int FindServer() => Support.Run("pgrep", $"-f \"Server.dll --port {port} \"");
+        for (var i = 0; i < 50 && FindServer() == 0; i++) Thread.Sleep(100);
+        Assert.Equal(1, FindServer());
     }
 
     [Fact]
