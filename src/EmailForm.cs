@@ -70,8 +70,8 @@ public sealed class EmailForm : PixelDialog
         // Later request finishes.
         FormClosing += async (_, _) =>
         {
-            // Closing a prompt without an address counts as 'Later'.
-            if (_prompted && _api is not null && _state?.Email is null)
+            // Closing a prompt without an address counts as 'Later', except on an inactive account.
+            if (_prompted && _api is not null && _state?.Email is null && _state?.Active != false)
                 await _api.EmailLaterAsync(_token);
         };
         Shown += async (_, _) =>

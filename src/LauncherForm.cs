@@ -519,7 +519,8 @@ public sealed class LauncherForm : Form, IMessageFilter
         {
             if (_session is { } s)
             {
-                new InvitesForm(_api, s.Token, _ui, _body, _bold).ShowDialog(this);
+                using (var form = new InvitesForm(_api, s.Token, _ui, _body, _bold))
+                    form.ShowDialog(this);
             }
         };
         Controls.Add(_invites);
@@ -532,7 +533,8 @@ public sealed class LauncherForm : Form, IMessageFilter
             {
                 return;
             }
-            new EmailForm(_api, s.Token, false, _ui, _body, _bold).ShowDialog(this);
+            using (var form = new EmailForm(_api, s.Token, false, _ui, _body, _bold))
+                form.ShowDialog(this);
             // Refresh whether play is allowed once the dialog has closed.
             BeginInvoke(async () =>
             {
@@ -999,7 +1001,8 @@ public sealed class LauncherForm : Form, IMessageFilter
         }
         if (state.Ask || (registered && state.Email == null))
         {
-            new EmailForm(_api, session.Token, prompted: true, _ui, _body, _bold).ShowDialog(this);
+            using (var form = new EmailForm(_api, session.Token, prompted: true, _ui, _body, _bold))
+                form.ShowDialog(this);
             // If the refresh fails, the earlier state is kept rather than dropping the update.
             state = await _api.EmailStateAsync(session.Token) ?? state;
         }
@@ -1062,6 +1065,8 @@ public sealed class LauncherForm : Form, IMessageFilter
         {
             SessionStore.Clear();
             _session = null;
+            _active = true;
+            _emailChecked = false;
             ShowLoggedIn();
             SetStatus("Logged out.", false);
         }

@@ -112,6 +112,7 @@ public sealed class PixelScrollBar : Control
     {
         _dragging = false;
         Capture = false;
+        Invalidate();
     }
 
     protected override void OnPaint(PaintEventArgs e)

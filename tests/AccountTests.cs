@@ -1,3 +1,6 @@
+using System.Reflection;
+using System.Windows.Forms;
+
 public sealed class OpenServer : IDisposable
 {
     public readonly string Data = Path.Combine(Support.Scratch("server"), "server.json");
@@ -144,6 +147,45 @@ public class AccountTests(OpenServer fixture) : IClassFixture<OpenServer>
         Assert.Null(await api.EmailStateAsync(token));
         Assert.Equal("Your login has expired. Log out and in again.", (await api.SetNewsAsync(token, true)).Error);
         api.Dispose();
+    }
+
+    [Fact]
+    public async Task AfterALogOutInTheGameTheNextAccountGetsItsOwnEmailCheck()
+    {
+        await ConfirmedAsync("rue");
+        using var api = Connect();
+        var inactive = await api.RegisterAsync(null!, "tansy", "password1", "tansy@example.com", acceptTerms: true);
+        await api.EmailLaterAsync(inactive.Token!);
+        // The launcher's window on a thread of its own with a message loop, as the program runs it.
+        string? status = null;
+        var ui = new Thread(() =>
+        {
+            using var form = new LauncherForm();
+            T Member<T>(string name) => (T)typeof(LauncherForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form);
+            Task Call(string name, params object[] arguments) =>
+                typeof(LauncherForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, arguments) as Task ?? Task.CompletedTask;
+            async Task LogInAsync(string name)
+            {
+                (Member<TextBox>("_username").Text, Member<TextBox>("_password").Text) = (name, "password1");
+                await Call("SubmitAsync");
+            }
+            form.BeginInvoke(async () =>
+            {
+                try
+                {
+                    await LogInAsync("rue");
+                    await Call("OnGameExited", Updater.LoggedOutExitCode);
+                    await LogInAsync("tansy");
+                    status = Member<Label>("_status").Text;
+                }
+                finally { Application.ExitThread(); }
+            });
+            Application.Run();
+        });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        Assert.True(ui.Join(60000));
+        Assert.StartsWith("Confirm your email address to play", status);
     }
 
     [Fact]
