@@ -330,7 +330,7 @@ public sealed class LauncherForm : Form, IMessageFilter
 
     readonly Stopwatch _lifeClock = Stopwatch.StartNew();
     readonly System.Windows.Forms.Timer _lifeTimer = new() { Interval = 66 };
-    readonly List<(PointF At, float Rise, float Sway, float Phase, int Px, Color C)> _motes = new();
+    readonly List<(PointF At, float Rise, float Sway, float Phase, int Px, Color Colour)> _motes = new();
     readonly Random _lifeRandom = new();
     double _lastLife;
 
@@ -410,7 +410,7 @@ public sealed class LauncherForm : Form, IMessageFilter
         }
         foreach (var m in _motes)
         {
-            using var b = new SolidBrush(m.C);
+            using var b = new SolidBrush(m.Colour);
             // A mote's size is Px × _art / 2 + 1 device pixels. At _art 3, Px 1 gives 2 px and Px
             // 2 gives 4 px.
             g.FillRectangle(b, (int)(m.At.X * _art), (int)(m.At.Y * _art), m.Px * _art / 2 + 1, m.Px * _art / 2 + 1);
@@ -768,13 +768,13 @@ public sealed class LauncherForm : Form, IMessageFilter
 
     private void ShowLoggedIn()
     {
-        bool in_ = _session != null;
+        bool loggedIn = _session != null;
         foreach (var c in new Control[] { _username, _password, _usernameLabel, _passwordLabel, _login, _toggleInvite })
         {
-            c.Visible = !in_;
+            c.Visible = !loggedIn;
         }
-        _loggedIn.Visible = _logout.Visible = _invites.Visible = _emailLink.Visible = in_;
-        if (in_)
+        _loggedIn.Visible = _logout.Visible = _invites.Visible = _emailLink.Visible = loggedIn;
+        if (loggedIn)
         {
             _loggedIn.Text = "Logged in as" + Environment.NewLine + _session!.Value.Username;
         }
@@ -969,11 +969,11 @@ public sealed class LauncherForm : Form, IMessageFilter
         SessionStore.Save(_session.Value.Username, _session.Value.Token);
         // The mode is captured here because ShowLoggedIn and the dialog that follows come after
         // the session changes.
-        bool was_registering = _registering;
-        SetStatus(was_registering ? "Welcome to the Ground." : "Logged in.", false);
+        bool wasRegistering = _registering;
+        SetStatus(wasRegistering ? "Welcome to the Ground." : "Logged in.", false);
         ShowLoggedIn();
         // Ask for an email address now if the server wants one.
-        await CheckEmailAsync(was_registering);
+        await CheckEmailAsync(wasRegistering);
     }
 
     private bool _emailChecked;

@@ -67,10 +67,10 @@ public static class Pixel
             return new Font("Segoe UI", pixels * 0.75f, bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel);
         // The bold face is a separate family; if only one face loaded, bold is synthesised with
         // FontStyle.Bold instead.
-        var bold_family = Fonts.Families.FirstOrDefault(f => f.Name.Contains("Silkscreen") && !ReferenceEquals(f, silkscreen) && f.Name != silkscreen.Name);
-        if (bold && bold_family is not null)
-            return new Font(bold_family, pixels, FontStyle.Regular, GraphicsUnit.Pixel);
-        return new Font(silkscreen, pixels, bold && bold_family is null ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel);
+        var boldFamily = Fonts.Families.FirstOrDefault(f => f.Name.Contains("Silkscreen") && !ReferenceEquals(f, silkscreen) && f.Name != silkscreen.Name);
+        if (bold && boldFamily is not null)
+            return new Font(boldFamily, pixels, FontStyle.Regular, GraphicsUnit.Pixel);
+        return new Font(silkscreen, pixels, bold && boldFamily is null ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel);
     }
 
     public static void Crisp(System.Drawing.Graphics g)

@@ -114,17 +114,17 @@ public sealed class Updater(Api api)
 
         // At least 1 so an empty list reports 0 rather than NaN.
         var total = Math.Max(1, needed.Sum(f => f.Size));
-        long done_ = 0;
+        long downloaded = 0;
         foreach (var file in needed)
         {
             var local = LocalPath(file.Path);
             var partial = local + ".download";
-            report($"Downloading {file.Path}", done_ / (double)total);
+            report($"Downloading {file.Path}", downloaded / (double)total);
 
             await api.DownloadAsync($"game/{file.Path}", partial, bytes =>
             {
-                done_ += bytes;
-                report($"Downloading {file.Path}", done_ / (double)total);
+                downloaded += bytes;
+                report($"Downloading {file.Path}", downloaded / (double)total);
             }, file.Sha256);
 
             // A file is only moved to its real name once its bytes hash to the manifest's value,
