@@ -135,7 +135,7 @@ public sealed class Api : IDisposable
             // An empty body with a success status counts as success with no message; a body is
             // trusted for its own success flag regardless of status.
             return text.Length > 0
-                ? System.Text.Json.JsonSerializer.Deserialize<EmailResult>(text, Json) ?? new(false, "Empty answer", null)
+                ? JsonSerializer.Deserialize<EmailResult>(text, Json) ?? new(false, "Empty answer", null)
                 : new EmailResult(response.IsSuccessStatusCode, response.IsSuccessStatusCode ? null : $"Refused ({(int)response.StatusCode})", null);
         }
         catch (Exception e) { return new(false, Unreachable(e), null); }

@@ -1,4 +1,4 @@
-using System.Text.Json.Serialization;
+using System.Text.Json;
 
 namespace SpaceMMO.Launcher;
 
@@ -7,7 +7,7 @@ namespace SpaceMMO.Launcher;
 /// </summary>
 public sealed class Settings
 {
-    private static readonly string File = Path.Combine(Paths.Data, "settings.json");
+    private static readonly string FilePath = Path.Combine(Paths.Data, "settings.json");
 
     public string? InstallDir { get; set; }
 
@@ -15,8 +15,8 @@ public sealed class Settings
     {
         try
         {
-            return System.IO.File.Exists(File)
-                ? System.Text.Json.JsonSerializer.Deserialize<Settings>(System.IO.File.ReadAllText(File)) ?? new()
+            return File.Exists(FilePath)
+                ? JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath)) ?? new()
                 : new();
         }
         catch { return new(); }
@@ -26,6 +26,6 @@ public sealed class Settings
     {
         // The folder may not exist yet on a first run.
         Directory.CreateDirectory(Paths.Data);
-        System.IO.File.WriteAllText(File, System.Text.Json.JsonSerializer.Serialize(this));
+        File.WriteAllText(FilePath, JsonSerializer.Serialize(this));
     }
 }
