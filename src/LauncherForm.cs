@@ -426,7 +426,7 @@ public sealed class LauncherForm : Form, IMessageFilter
         // The borderless window has no title bar. Releasing the mouse and posting a left press on
         // the caption lets Windows do the dragging.
         ReleaseCapture();
-        SendMessage(Handle, WmNcLButtonDown, (IntPtr)HtCaption, IntPtr.Zero);
+        SendMessage(Handle, WmNcLButtonDown, HtCaption, IntPtr.Zero);
     }
 
     protected override CreateParams CreateParams
@@ -811,7 +811,7 @@ public sealed class LauncherForm : Form, IMessageFilter
 
         if (InvokeRequired)
         {
-            BeginInvoke(new Action(Show));
+            BeginInvoke(Show);
             return;
         }
         Show();
@@ -943,10 +943,9 @@ public sealed class LauncherForm : Form, IMessageFilter
         AuthResponse result;
         if (_registering)
         {
-            var signup = _signup.Open
+            result = _signup.Open
                 ? await _api.RegisterAsync(null, _username.Text, _password.Text, _invite.Text.Trim(), _terms.Checked)
                 : await _api.RegisterAsync(_invite.Text, _username.Text, _password.Text, null, false);
-            result = signup;
         }
         else
         {
@@ -1061,7 +1060,7 @@ public sealed class LauncherForm : Form, IMessageFilter
         {
             return;
         }
-        if (exitCode == 10)
+        if (exitCode == Updater.LoggedOutExitCode)
         {
             SessionStore.Clear();
             _session = null;
