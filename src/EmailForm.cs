@@ -1,5 +1,3 @@
-using System.Net.Http.Json;
-
 namespace SpaceMMO.Launcher;
 
 /// <summary>An address goes in and a code comes back to prove it got there. Changing one means

@@ -265,8 +265,8 @@ public sealed class InvitesForm : Form
     void UpdateButtons()
     {
         // Used invites can still be selected, but their codes cannot be copied.
-        bool has = _list.SelectedItems.Count == 1 && (InviteInfo)_list.SelectedItems[0].Tag is { UsedBy: null };
-        _copyCode.Enabled = _copyMessage.Enabled = has;
+        bool canCopy = _list.SelectedItems.Count == 1 && (InviteInfo)_list.SelectedItems[0].Tag is { UsedBy: null };
+        _copyCode.Enabled = _copyMessage.Enabled = canCopy;
     }
 
     void Copy(bool message)
